@@ -1,0 +1,5 @@
+public interface IPpt
+{
+    PptState GetState();
+    string Do(string action);
+}
