@@ -58,9 +58,8 @@ test('the launcher serves the admin page behind the login and passes presses to 
   mono(t, 'PresenterLinkCompanion.exe');
   await ask('http://127.0.0.1:8000/state');
   mono(t, 'PresenterLink.exe');
-  await ask(admin);
-  assert.equal((await fetch(admin)).status, 401);
   assert.match((await ask(admin)).body, /Next/);
+  assert.equal((await fetch(admin)).status, 401);
   assert.equal((await ask(admin + 'state')).body.App, 'PowerPoint is not open');
   assert.equal(await press('next'), 'PowerPoint is not open');
 });
