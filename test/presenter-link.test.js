@@ -5,6 +5,7 @@ const assert = require('node:assert');
 const { spawn, execFileSync } = require('node:child_process');
 const { once } = require('node:events');
 const fs = require('node:fs');
+const net = require('node:net');
 const path = require('node:path');
 
 const dir = path.join(__dirname, '..', 'bin', 'PresenterLink');
@@ -52,6 +53,13 @@ test('the Companion answers that PowerPoint is not open', async t => {
   mono(t, 'PresenterLinkCompanion.exe');
   assert.equal((await ask('http://127.0.0.1:8000/state')).body.App, 'PowerPoint is not open');
   assert.deepEqual((await ask('http://127.0.0.1:8000/press/next', '', 'POST')).body, { Error: 'PowerPoint is not open' });
+  // Clients that drop their connection before the answer must not end the Companion.
+  for (let i = 0; i < 5; i++) {
+    const gone = net.connect(8000, '127.0.0.1', () => gone.write('GET /state HTTP/1.1\r\nHost: 127.0.0.1:8000\r\n\r\n', () => gone.resetAndDestroy()));
+    await once(gone, 'close');
+    await new Promise(r => setTimeout(r, 100)); // time for the Companion to write to the dropped connection
+  }
+  assert.equal((await ask('http://127.0.0.1:8000/state')).body.App, 'PowerPoint is not open');
 });
 
 test('the launcher serves the admin page behind the login and passes presses to the Companion', async t => {

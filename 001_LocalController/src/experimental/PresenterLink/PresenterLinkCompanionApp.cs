@@ -45,7 +45,9 @@ public class PresenterLinkCompanionApp {
                 c.Response.ContentType = "application/json";
                 c.Response.OutputStream.Write(body, 0, body.Length);
                 c.Response.Close();
-            } catch (ObjectDisposedException) { } // Mono has already answered 411 to a POST without Content-Length
+            } catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException || e is System.IO.IOException) {
+                // The client has gone, or Mono has already answered 411 to a POST without Content-Length.
+            }
         }
     }
 }

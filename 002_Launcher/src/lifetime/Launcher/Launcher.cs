@@ -147,6 +147,7 @@ static class Launcher {
   }
 
   static void StopAll() {
+    if (node != null) node.EnableRaisingEvents = false; // the window is closing: no "server exited" status
     Process[] all = new Process[] { node, mock };
     foreach (Process p in all) {
       try {
@@ -189,10 +190,12 @@ static class Launcher {
       si.CreateNoWindow = true;
       si.EnvironmentVariables["SET_ADMIN_USER"] = user.Text;
       si.EnvironmentVariables["SET_ADMIN_PASS"] = pass.Text;
-      using (Process p = Process.Start(si)) {
-        p.WaitForExit();
-        if (p.ExitCode == 0) return true;
-      }
+      try {
+        using (Process p = Process.Start(si)) {
+          p.WaitForExit();
+          if (p.ExitCode == 0) return true;
+        }
+      } catch {}
       MessageBox.Show("Could not save the login. Is Node.js installed?");
     }
     return false;
