@@ -47,8 +47,7 @@ public class RealPpt : IPpt
                 try
                 {
                     int cur = (int)view.CurrentShowPosition;
-                    dynamic pres = win.Presentation;
-                    int total = (int)pres.Slides.Count;
+                    int total = (int)win.Presentation.Slides.Count;
                     int clicks = (int)view.GetClickCount();
                     int remaining = clicks - (int)view.GetClickIndex();
                     if (cur >= total && remaining <= 0) return "Already on the last slide";

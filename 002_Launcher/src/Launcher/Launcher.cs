@@ -148,8 +148,7 @@ static class Launcher {
 
   static void StopAll() {
     if (node != null) node.EnableRaisingEvents = false; // the window is closing: no "server exited" status
-    Process[] all = new Process[] { node, mock };
-    foreach (Process p in all) {
+    foreach (Process p in new Process[] { node, mock }) {
       try {
         if (p != null && !p.HasExited) {
           Process t = Process.Start(new ProcessStartInfo("taskkill", "/PID " + p.Id + " /T /F") { CreateNoWindow = true, UseShellExecute = false });
